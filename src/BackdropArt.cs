@@ -130,16 +130,19 @@ namespace SkinClubGiveawayDesktop
                         // darkening happens only in the outer band.
                         vignette.FocusScales = new PointF(0.72f, 0.72f);
 
-                        using (Region rim = new Region(new Rectangle(0, 0, w, h)))
+                        using (GraphicsPath rim = new GraphicsPath(FillMode.Alternate))
                         {
                             g.FillPath(vignette, eclipse);
                             // The rim is the bitmap minus the ellipse. Filling it with the brush's
                             // surround color keeps any corners outside the ellipse as dark as the
-                            // ellipse edge.
-                            rim.Exclude(eclipse);
+                            // ellipse edge. An alternate-filled path of both shapes leaves the
+                            // ellipse out inside the bitmap; a Region would be turned into a
+                            // bitmap mask by libgdiplus, which crashes past about two megapixels.
+                            rim.AddRectangle(new Rectangle(0, 0, w, h));
+                            rim.AddPath(eclipse, false);
                             using (SolidBrush corners = new SolidBrush(Color.FromArgb(120, 5, 4, 14)))
                             {
-                                g.FillRegion(corners, rim);
+                                g.FillPath(corners, rim);
                             }
                         }
                     }
