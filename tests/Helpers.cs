@@ -7,6 +7,8 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Collections.Generic;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using SkinClubGiveawayDesktop;
 using Xunit;
@@ -67,6 +69,17 @@ static class TestEnv
             act(dialog);
         };
         timer.Start();
+    }
+
+    public static string Json(object value) { return new JavaScriptSerializer().Serialize(value); }
+
+    public static Dictionary<string, object> Parse(string json) { return (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(json); }
+
+    // The items of a merge result's AppData, by URL.
+    public static Dictionary<string, Dictionary<string, object>> Items(string resultJson, string list = "Items")
+    {
+        object[] items = (object[])((Dictionary<string, object>)Parse(resultJson)["AppData"])[list];
+        return items.Cast<Dictionary<string, object>>().ToDictionary(i => (string)i["Url"]);
     }
 
     // One HTTP request to the sync server on loopback: the status code and the body.
