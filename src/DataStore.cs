@@ -25,7 +25,7 @@ namespace SkinClubGiveawayDesktop
         public static AppData Load()
         {
             if (!File.Exists(DataFile)) return new AppData();
-            return Serializer().Deserialize<AppData>(File.ReadAllText(DataFile, Encoding.UTF8).TrimStart('\uFEFF'));
+            return Serializer().Deserialize<AppData>(File.ReadAllText(DataFile, Encoding.UTF8));
         }
 
         public static void Save(AppData data)
@@ -47,7 +47,7 @@ namespace SkinClubGiveawayDesktop
             get
             {
                 if (!File.Exists(SettingsFile)) return new AppSettings();
-                return new JavaScriptSerializer().Deserialize<AppSettings>(File.ReadAllText(SettingsFile, Encoding.UTF8).TrimStart('\uFEFF'));
+                return new JavaScriptSerializer().Deserialize<AppSettings>(File.ReadAllText(SettingsFile, Encoding.UTF8));
             }
         }
     }

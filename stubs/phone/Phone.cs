@@ -96,7 +96,7 @@ static class Phone
     static Dictionary<string, object> Load(JavaScriptSerializer json, string dataFile)
     {
         Dictionary<string, object> saved = File.Exists(dataFile)
-            ? json.DeserializeObject(File.ReadAllText(dataFile, Encoding.UTF8).TrimStart('\uFEFF')) as Dictionary<string, object>
+            ? json.DeserializeObject(File.ReadAllText(dataFile, Encoding.UTF8)) as Dictionary<string, object>
             : null;
         saved = saved ?? new Dictionary<string, object>();
         if (!saved.ContainsKey("AppData")) saved["AppData"] = new Dictionary<string, object> { { "Items", new object[0] } };
