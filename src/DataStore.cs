@@ -19,7 +19,7 @@ namespace SkinClubGiveawayDesktop
 
         public static string DataFile { get { return Path.Combine(DataDir, "data.json"); } }
 
-        static JavaScriptSerializer Serializer() { return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }; }
+        internal static JavaScriptSerializer Serializer() { return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }; }
 
         // An empty list when nothing was saved yet.
         public static AppData Load()
@@ -47,7 +47,7 @@ namespace SkinClubGiveawayDesktop
             get
             {
                 if (!File.Exists(SettingsFile)) return new AppSettings();
-                return new JavaScriptSerializer().Deserialize<AppSettings>(File.ReadAllText(SettingsFile, Encoding.UTF8));
+                return DataStore.Serializer().Deserialize<AppSettings>(File.ReadAllText(SettingsFile, Encoding.UTF8));
             }
         }
     }
