@@ -47,16 +47,20 @@ namespace SkinClubGiveawayDesktop
             Padding = new Padding(0, 180, 0, 0);
             Controls.Add(new BrandMark { Location = new Point(20, 16) });
             Controls.Add(new BrandTitle("v" + version) { Location = new Point(74, 16) });
-            StatCard[] cards = { giveawaysCard, joinedCard, quizzesCard };
-            for (int i = 0; i < cards.Length; i++)
-            {
-                cards[i].Bounds = new Rectangle(20 + i * 384, 76, 372, 90);
-                Controls.Add(cards[i]);
-            }
+            Controls.AddRange(new Control[] { giveawaysCard, joinedCard, quizzesCard });
 
             syncView = new QrSyncTabView(sync, () => data);
             Controls.Add(syncView);
             RefreshCards();
+        }
+
+        // The cards share the header's width: 20-pixel margins and 12-pixel gaps.
+        protected override void OnLayout(LayoutEventArgs e)
+        {
+            int width = (ClientSize.Width - 64) / 3;
+            StatCard[] cards = { giveawaysCard, joinedCard, quizzesCard };
+            for (int i = 0; i < cards.Length; i++) cards[i].Bounds = new Rectangle(20 + i * (width + 12), 76, width, 90);
+            base.OnLayout(e);
         }
 
         void RefreshCards()

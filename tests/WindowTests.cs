@@ -121,6 +121,22 @@ public class WindowTests
     }
 
     [Fact]
+    public void ResizeKeepsTheThreeStatCardsWholeAcrossTheHeader()
+    {
+        TestEnv.NewDataDir();
+        using (MainForm form = Start())
+            foreach (Size size in new[] { new Size(1000, 720), new Size(1390, 890) })
+            {
+                form.ClientSize = size;
+                TestEnv.Pump(() => form.Controls.OfType<StatCard>().Max(c => c.Right) == size.Width - 20);
+                StatCard[] cards = form.Controls.OfType<StatCard>().OrderBy(c => c.Left).ToArray();
+                Assert.Equal(20, cards[0].Left);
+                Assert.All(cards, c => Assert.Equal((size.Width - 64) / 3, c.Width));
+                Assert.Equal(cards[1].Left - 12, cards[0].Right);
+            }
+    }
+
+    [Fact]
     public void ServerStatusIsOnlineOnThePortOrOfflineWithTheError()
     {
         TestEnv.NewDataDir();
