@@ -256,8 +256,9 @@ namespace SkinClubGiveawayDesktop
             scanWifiBtn.Click += async (s, e) => 
             {
                 scanWifiBtn.Enabled = false;
-                await service.ScanSubnetAndSyncPhonesAsync();
-                scanWifiBtn.Enabled = true;
+                try { await service.ScanSubnetAndSyncPhonesAsync(); }
+                catch (Exception ex) { AppendSyncLog("Wi-Fi scan failed: " + ex.Message); }
+                finally { scanWifiBtn.Enabled = true; }
             };
             actions.Controls.Add(scanWifiBtn, 0, 0);
 

@@ -41,7 +41,7 @@ namespace SkinClubGiveawayDesktop {
         public static string UsersDir { get { return Path.Combine(BaseDataDir, "users"); } }
 
         public WirelessSyncService() {
-            AllowLegacyFirstMigration = true;
+            AllowLegacyFirstMigration = false;
             LastSyncSummary = "Not synced yet in this session";
             LoadOrInitProfiles();
         }
@@ -366,7 +366,7 @@ namespace SkinClubGiveawayDesktop {
                     done.Wait();
                 }
                 if (uiErr != null) throw new Exception(uiErr.Message, uiErr);
-            } else {
+            } else lock (stateLock) {
                 var dataFile = DataFileFor(profile); var syncFile = SyncStateFileFor(profile);
                 var pcDict = ReadJsonDict(dataFile) ?? EmptyAppDataDict();
                 var sState = ReadJsonDict(syncFile);
@@ -446,8 +446,7 @@ namespace SkinClubGiveawayDesktop {
                         if (pingDict == null || AsStr(pingDict, "app") != "SkinClubGWMobile") return false;
                         var mobUser = AsStr(pingDict, "userId"); var mobToken = AsStr(pingDict, "pairToken");
                         bool tokenMatch = !string.IsNullOrEmpty(mobToken) && mobToken == Config.PairToken;
-                        bool userMatch = !string.IsNullOrEmpty(mobUser) && string.Equals(mobUser, profile.UserId, StringComparison.OrdinalIgnoreCase);
-                        if (!tokenMatch && !userMatch) return false;
+                        if (!tokenMatch) return false;
                         Log("Discovered phone at " + ip + ":" + DefaultPort + " (" + AsStr(pingDict, "model") + ")");
                         wc.Headers["X-Sync-Token"] = Config.PairToken;
                         var exportJson = await wc.DownloadStringTaskAsync("http://" + ip + ":" + DefaultPort + "/export").ConfigureAwait(false);
@@ -609,6 +608,7 @@ namespace SkinClubGiveawayDesktop {
                 bool mWinner = false;
                 if (mL.HasValue) { if (!pL.HasValue || mL.Value > pL.Value) mWinner = true; }
                 if (mL == pL && AsStr(mob, "Status") != "unknown" && AsStr(pc, "Status") == "unknown") mWinner = true;
+                pc = NormalizeItem(pc); mob = NormalizeItem(mob);
                 var outItem = mWinner ? mob : pc; var other = mWinner ? pc : mob;
                 var nOut = NormalizeItem(outItem);
                 foreach (var f in new[] { "Ticket", "PromoCode", "MinimumDeposit", "PrizePool", "Deadline" }) { if (!HasValue(nOut[f]) && HasValue(other[f])) nOut[f] = other[f]; }

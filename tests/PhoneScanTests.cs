@@ -30,12 +30,12 @@ public class PhoneScanTests
             TestEnv.Pump(() => File.ReadAllText(phoneData).Contains("https://pc.example/g/010326"));
             Assert.Contains("https://phone.example/g/020326", File.ReadAllText(phoneData));
 
+            // A phone that holds the old secret is not synced, though it answers with the user.
             TestEnv.Button(form, "New Secret").PerformClick();
-            TestEnv.OnDialog(d => { TestEnv.Find<System.Windows.Forms.TextBox>(d).Text = "Someone else"; TestEnv.Button(d, "OK").PerformClick(); });
-            TestEnv.Button(form, "+ New User").PerformClick();
             TestEnv.Pump(() => TestEnv.Button(form, "Find Phone on Wi-Fi").Enabled);
             TestEnv.Button(form, "Find Phone on Wi-Fi").PerformClick();
             TestEnv.Pump(() => TestEnv.Log(form).Contains("No waiting SkinClub Mobile devices found on local Wi-Fi."), 30000);
+            Assert.Single(TestEnv.Log(form).Split('\n'), line => line.Contains("Discovered phone"));
         }
     }
 }

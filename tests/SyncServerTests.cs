@@ -9,14 +9,15 @@ public class SyncServerTests
 {
     const string Alpha = "https://alpha.example/g/150326";
     const string Beta = "https://beta.example/g/160326";
+    const string Delta = "https://delta.example/g/180326";
 
-    static string Payload(string userId, AppData data, object edits = null)
+    static string Payload(string userId, object data, object edits = null)
     {
         return TestEnv.Json(new { UserId = userId, UserName = "Phone user", DeviceId = "PHONE-1", AppData = data, JoinedEdits = edits ?? new { } });
     }
 
     // Saves a PC-side list and joined edits for a second user, then merges a phone payload into it.
-    static string MergeForUser(WirelessSyncService service, AppData pc, AppData phone, object pcEdits = null, object phoneEdits = null)
+    static string MergeForUser(WirelessSyncService service, AppData pc, object phone, object pcEdits = null, object phoneEdits = null)
     {
         string userDir = Path.Combine(WirelessSyncService.UsersDir, "SCU-OTHER");
         Directory.CreateDirectory(userDir);
@@ -108,20 +109,25 @@ public class SyncServerTests
         {
             AppData pc = new AppData { Items = {
                 new GiveawayItem { Url = Alpha, Creator = "alpha", Status = "active", Ticket = "T-PC", PrizePool = "$10", LastChecked = "2026-01-01T00:00:00Z" },
-                new GiveawayItem { Url = Beta, Creator = "beta", Status = "active", Ticket = "T-PC", LastChecked = "2026-03-01T00:00:00Z" } } };
-            AppData phone = new AppData { Items = {
+                new GiveawayItem { Url = Beta, Creator = "beta", Status = "active", Ticket = "T-PC", LastChecked = "2026-03-01T00:00:00Z" },
+                new GiveawayItem { Url = Delta, Creator = "delta", Status = "active", LastChecked = "2026-03-01T00:00:00Z" } } };
+            // The phone's Delta item carries only some of the fields.
+            object phone = new { Items = new object[] {
                 new GiveawayItem { Url = Alpha + "/", Status = "active", PrizePool = "$99", LastChecked = "2026-02-01T00:00:00Z" },
                 new GiveawayItem { Url = Beta, Status = "active", Ticket = "T-PHONE", LastChecked = "2026-02-01T00:00:00Z" },
-                new GiveawayItem { Url = "https://new.example/g/010426", Status = "active" } } };
+                new GiveawayItem { Url = "https://new.example/g/010426", Status = "active" },
+                new { Url = Delta, Ticket = "T-PHONE", Joined = true } } };
             string result = MergeForUser(service, pc, phone);
             Dictionary<string, Dictionary<string, object>> items = TestEnv.Items(result);
-            Assert.Equal(3, items.Count);
+            Assert.Equal(4, items.Count);
             Dictionary<string, object> alpha = items[Alpha + "/"];
             Assert.Equal("$99", alpha["PrizePool"]);
             Assert.Equal("T-PC", alpha["Ticket"]);
             Assert.Equal("alpha", alpha["Creator"]);
             Assert.Equal("T-PC", items[Beta]["Ticket"]);
-            Assert.Contains("+1 new, 1 updated", result);
+            Assert.Equal("T-PHONE", items[Delta]["Ticket"]);
+            Assert.True((bool)items[Delta]["Joined"]);
+            Assert.Contains("+1 new, 2 updated", result);
         }
     }
 

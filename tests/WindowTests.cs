@@ -334,11 +334,12 @@ public class WindowTests
         {
             string body = TestEnv.Json(new { UserId = "SCU-USB", AppData = new AppData() });
             CheckBox usb = TestEnv.Find<CheckBox>(form);
-            Assert.True(usb.Checked);
-            usb.Checked = false;
+            Assert.False(usb.Checked);
             Assert.Equal(403, TestEnv.Http("POST", "/sync", body).Item1);
             usb.Checked = true;
             Assert.Equal(200, TestEnv.Http("POST", "/sync", body).Item1);
+            usb.Checked = false;
+            Assert.Equal(403, TestEnv.Http("POST", "/sync", body).Item1);
         }
     }
 
