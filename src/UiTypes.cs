@@ -3,14 +3,6 @@
  * naming three button styles; neither holds any logic.
  */
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace SkinClubGiveawayDesktop {
     internal interface IBackdropHost {
