@@ -132,10 +132,9 @@ namespace SkinClubGiveawayDesktop
             urlLabel.Click += (s, e) => 
             {
                 // The first local IPv4 address is used, falling back to loopback when there is
-                // none. The port literal repeated here, in the status line and in RefreshQr must
-                // be changed in all three places together.
+                // none.
                 string ip = WirelessSyncService.LocalIpv4Addresses().FirstOrDefault() ?? "127.0.0.1";
-                string copyText = showingApkQr ? service.BuildApkDownloadUrl() : $"http://{ip}:{47821}";
+                string copyText = showingApkQr ? service.BuildApkDownloadUrl() : $"http://{ip}:{WirelessSyncService.DefaultPort}";
                 // Clipboard errors are swallowed, so a failed copy writes no log line.
                 try { Clipboard.SetText(copyText); AppendSyncLog("Copied URL: " + copyText); } catch {}
             };
@@ -270,7 +269,7 @@ namespace SkinClubGiveawayDesktop
             {
                 // Failures here, such as a declined elevation prompt, are written to the log
                 // rather than shown in a dialog.
-                try { WirelessSyncService.OpenFirewallPortWithUac(); AppendSyncLog($"Windows Firewall rule allowed on port {47821}"); }
+                try { WirelessSyncService.OpenFirewallPortWithUac(); AppendSyncLog($"Windows Firewall rule allowed on port {WirelessSyncService.DefaultPort}"); }
                 catch (Exception ex) { AppendSyncLog("Firewall permission canceled/failed: " + ex.Message); }
             };
             actions.Controls.Add(firewallBtn, 1, 0);
@@ -353,7 +352,7 @@ namespace SkinClubGiveawayDesktop
             string ip = WirelessSyncService.LocalIpv4Addresses().FirstOrDefault() ?? "127.0.0.1";
             if (service.IsListening)
             {
-                serverStatusLabel.Text = $"Wi-Fi Server Online: http://{ip}:{47821}";
+                serverStatusLabel.Text = $"Wi-Fi Server Online: http://{ip}:{WirelessSyncService.DefaultPort}";
                 serverStatusLabel.ForeColor = Ui.Lime;
             }
             else
@@ -397,7 +396,7 @@ namespace SkinClubGiveawayDesktop
                     // The sync hint names the active profile and its ID, so the user can see which
                     // profile the phone will pair with.
                     qrHintLabel.Text = $"Mobile: SYNC → Scan QR Code\n{service.ActiveProfile.DisplayName} ({service.ActiveProfile.UserId})";
-                    urlLabel.Text = $"http://{ip}:{47821}\n(click to copy LAN URL)";
+                    urlLabel.Text = $"http://{ip}:{WirelessSyncService.DefaultPort}\n(click to copy LAN URL)";
                     qrModeBtn.Text = "Get App QR";
                 }
             }
