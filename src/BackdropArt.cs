@@ -92,9 +92,9 @@ namespace SkinClubGiveawayDesktop
                         string emoji = Scatter[rng.Next(Scatter.Length)];
                         // Icon sizes run from 34 to 59 pixels. Opacity runs from 0.10 to 0.16, or
                         // 0.13 to 0.19 in hero mode. Rotation runs from -28 to 27 degrees.
-                        int size2 = 34 + rng.Next(26);
+                        int iconSize = 34 + rng.Next(26);
                         float opacity = (hero ? 0.13f : 0.10f) + (float)rng.NextDouble() * 0.06f;
-                        Icons.DrawFaded(g, emoji, x, y, size2, rng.Next(-28, 28), opacity, 0.55f);
+                        Icons.DrawFaded(g, emoji, x, y, iconSize, rng.Next(-28, 28), opacity, 0.55f);
                     }
                 }
 
@@ -116,13 +116,13 @@ namespace SkinClubGiveawayDesktop
                 }
 
                 // Vignette: the edges darken.
-                using (GraphicsPath eclipse = new GraphicsPath())
+                using (GraphicsPath ellipse = new GraphicsPath())
                 {
                     // The ellipse overhangs the view by a quarter of its width on each side and by
                     // 35% of its height above and below, so the view's edges fall within its
                     // darkening band.
-                    eclipse.AddEllipse(-vw * 0.25f, -vh * 0.35f, vw * 1.5f, vh * 1.7f);
-                    using (PathGradientBrush vignette = new PathGradientBrush(eclipse))
+                    ellipse.AddEllipse(-vw * 0.25f, -vh * 0.35f, vw * 1.5f, vh * 1.7f);
+                    using (PathGradientBrush vignette = new PathGradientBrush(ellipse))
                     {
                         vignette.CenterColor = Color.FromArgb(0, 0, 0, 0);
                         vignette.SurroundColors = new Color[] { Color.FromArgb(120, 5, 4, 14) };
@@ -132,14 +132,14 @@ namespace SkinClubGiveawayDesktop
 
                         using (GraphicsPath rim = new GraphicsPath(FillMode.Alternate))
                         {
-                            g.FillPath(vignette, eclipse);
+                            g.FillPath(vignette, ellipse);
                             // The rim is the bitmap minus the ellipse. Filling it with the brush's
                             // surround color keeps any corners outside the ellipse as dark as the
                             // ellipse edge. An alternate-filled path of both shapes leaves the
                             // ellipse out inside the bitmap; a Region would be turned into a
                             // bitmap mask by libgdiplus, which crashes past about two megapixels.
                             rim.AddRectangle(new Rectangle(0, 0, w, h));
-                            rim.AddPath(eclipse, false);
+                            rim.AddPath(ellipse, false);
                             using (SolidBrush corners = new SolidBrush(Color.FromArgb(120, 5, 4, 14)))
                             {
                                 g.FillPath(corners, rim);

@@ -40,11 +40,11 @@ namespace SkinClubGiveawayDesktop
             // The corner radius is 22% of the width, at least 3, and the outline is width/28, at
             // least 1. A 43-pixel rectangle gets a 9-pixel radius and a 1.54-pixel outline.
             int radius = Math.Max(3, r.Width * 22 / 100);
-            float gutter = Math.Max(1f, r.Width / 28f);
+            float outlineWidth = Math.Max(1f, r.Width / 28f);
             // Insetting by half the outline width keeps the stroke, which is centred on the path,
             // inside r.
             RectangleF tileRect = new RectangleF(
-                r.X + gutter / 2f, r.Y + gutter / 2f, r.Width - gutter, r.Height - gutter);
+                r.X + outlineWidth / 2f, r.Y + outlineWidth / 2f, r.Width - outlineWidth, r.Height - outlineWidth);
 
             using (GraphicsPath path = Ui.RoundPath(Rectangle.Round(tileRect), radius))
             {
@@ -63,7 +63,7 @@ namespace SkinClubGiveawayDesktop
                 g.Restore(state);
 
                 using (LinearGradientBrush strokeBrush = new LinearGradientBrush(r, Ui.Pink, Ui.Violet, 45f))
-                using (Pen stroke = new Pen(strokeBrush, gutter))
+                using (Pen stroke = new Pen(strokeBrush, outlineWidth))
                 {
                     g.DrawPath(stroke, path);
                 }
@@ -129,8 +129,8 @@ namespace SkinClubGiveawayDesktop
     public class BrandTitle : Control
     {
         /// <summary>
-        /// These flags are shared by the measuring and drawing calls in Render, so sizes and drawn
-        /// text agree.
+        /// These flags are shared by every measuring and drawing call, so sizes and drawn text
+        /// agree.
         /// </summary>
         private const TextFormatFlags Flags =
             TextFormatFlags.SingleLine | TextFormatFlags.NoPadding;
@@ -153,11 +153,9 @@ namespace SkinClubGiveawayDesktop
             // the title, a 10-pixel gap, the version and 4 spare pixels. The version is read-only,
             // so these sizes never need updating.
             Size wordSize = TextRenderer.MeasureText(
-                "SkinClub GW Finder", titleFont, new Size(1000, 60),
-                TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
+                "SkinClub GW Finder", titleFont, new Size(1000, 60), Flags);
             Size versionSize = TextRenderer.MeasureText(
-                version, versionFont, new Size(1000, 60),
-                TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
+                version, versionFont, new Size(1000, 60), Flags);
             Width = wordSize.Width + 10 + versionSize.Width + 4;
         }
 

@@ -195,10 +195,10 @@ namespace SkinClubGiveawayDesktop
             profilePicker.SelectedIndexChanged += (s, e) => 
             {
                 if (updatingPicker) return;
-                int id = profilePicker.SelectedIndex;
-                if (id >= 0 && id < service.Config.Profiles.Count)
+                int index = profilePicker.SelectedIndex;
+                if (index >= 0 && index < service.Config.Profiles.Count)
                 {   
-                    service.SwitchActiveProfile(service.Config.Profiles[id].UserId);
+                    service.SwitchActiveProfile(service.Config.Profiles[index].UserId);
                 }
             };
             uidRow.Controls.Add(profilePicker, 0, 0);

@@ -128,7 +128,7 @@ namespace SkinClubGiveawayDesktop {
         public void RenameActiveProfile(string name) {
             lock (stateLock) {
                 if (string.IsNullOrWhiteSpace(name)) return;
-                var ap = ActiveProfile; ap.DisplayName = name.Trim(); SaveProfiles();
+                ActiveProfile.DisplayName = name.Trim(); SaveProfiles();
             }
             RaiseStateChanged();
         }
@@ -258,8 +258,7 @@ namespace SkinClubGiveawayDesktop {
             if (dict == null) return Tuple.Create(0, 0, 0);
             var items = ExtractList(dict, "Items");
             var quizzes = ExtractList(dict, "Quizzes");
-            int j2 = items.Count(x => AsBool(x, "Joined"));
-            return Tuple.Create(items.Count, quizzes.Count, j2);
+            return Tuple.Create(items.Count, quizzes.Count, items.Count(x => AsBool(x, "Joined")));
         }
 
         async Task AcceptLoopAsync(CancellationToken token) {
@@ -346,18 +345,18 @@ namespace SkinClubGiveawayDesktop {
                     uiMarshal(() => {
                         try {
                             var cur = getLivePrimary();
-                            var pcD = AppDataToDict(cur);
-                            var ss = SyncStateFileFor(profile);
-                            var sState = ReadJsonDict(ss);
+                            var pcDict = AppDataToDict(cur);
+                            var syncFile = SyncStateFileFor(profile);
+                            var sState = ReadJsonDict(syncFile);
                             object pcEditsRaw = null;
                             if (sState != null && sState.ContainsKey("JoinedEdits")) pcEditsRaw = sState["JoinedEdits"];
                             var pcEdits = pcEditsRaw as Dictionary<string, object>;
-                            var merged = MergeDicts(pcD, mobData, pcEdits, mobEdits, profile.UserId, mobDevId);
+                            var merged = MergeDicts(pcDict, mobData, pcEdits, mobEdits, profile.UserId, mobDevId);
                             BackupDataFile(DataFileFor(profile), profile);
                             var newApp = DictToAppData(merged.Data);
                             DataStore.Save(newApp);
                             applyLivePrimary(newApp);
-                            WriteStringAtomic(ss, MakeSerializer().Serialize(new Dictionary<string, object> { {"UserId",profile.UserId},{"JoinedEdits",merged.Edits},{"LastSyncAt",DateTime.UtcNow.ToString("o")}}));
+                            WriteStringAtomic(syncFile, MakeSerializer().Serialize(new Dictionary<string, object> { {"UserId",profile.UserId},{"JoinedEdits",merged.Edits},{"LastSyncAt",DateTime.UtcNow.ToString("o")}}));
                             if (File.Exists(PrimaryPendingFile)) File.Delete(PrimaryPendingFile);
                             resultAppDataDict = TagItemsWithUser(merged.Data, profile.UserId); resultEdits = merged.Edits; added = merged.AddedFromMobile; updated = merged.UpdatedCount;
                         } catch (Exception ex) { uiErr = ex; }
@@ -508,14 +507,14 @@ namespace SkinClubGiveawayDesktop {
             foreach (var src in sources) {
                 if (src == null || !src.ContainsKey("ArchivedHosts")) continue;
                 var seq = src["ArchivedHosts"] as System.Collections.IEnumerable; if (seq == null || src["ArchivedHosts"] is string) continue;
-                foreach (var u in seq) { var can = (Convert.ToString(u, System.Globalization.CultureInfo.InvariantCulture) ?? "").Trim(); if (can.Length <= 0) continue; if (have.Add(can)) result.Add(can); }
+                foreach (var u in seq) { var host = (Convert.ToString(u, System.Globalization.CultureInfo.InvariantCulture) ?? "").Trim(); if (host.Length <= 0) continue; if (have.Add(host)) result.Add(host); }
             }
             return result;
         }
 
         public static string GiveawayKey(string url) {
             if (string.IsNullOrWhiteSpace(url)) return "";
-            try { var uri = new Uri(url); var hostAl = uri.Host.ToLowerInvariant(); if (hostAl.StartsWith("www.")) hostAl = hostAl.Substring(4); var path = uri.AbsolutePath.TrimEnd('/').ToLowerInvariant(); return hostAl + path; } catch { var s = url.Trim(); int q = s.IndexOf('?'); if (q >= 0) s = s.Substring(0, q); return s.TrimEnd('/').ToLowerInvariant(); }
+            try { var uri = new Uri(url); var host = uri.Host.ToLowerInvariant(); if (host.StartsWith("www.")) host = host.Substring(4); var path = uri.AbsolutePath.TrimEnd('/').ToLowerInvariant(); return host + path; } catch { var s = url.Trim(); int q = s.IndexOf('?'); if (q >= 0) s = s.Substring(0, q); return s.TrimEnd('/').ToLowerInvariant(); }
         }
 
         static DateTime? ParseUtc(object rawObj) { var raw = rawObj as string; if (string.IsNullOrWhiteSpace(raw)) return null; DateTimeOffset dto; if (DateTimeOffset.TryParse(raw, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out dto)) return dto.UtcDateTime; return null; }
